@@ -67,6 +67,7 @@ public sealed class LeakSentinel : IDisposable
     private LeakSensitivity _activeSensitivity;
     private bool _enabled = true;
     private readonly Dictionary<string, int> _strikes = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, LeakStrikeRecord> _strikeRecords = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<int> _limitedPids = [];
     private readonly HashSet<string> _autoBoostIgnored = new(StringComparer.OrdinalIgnoreCase);
 
@@ -80,6 +81,12 @@ public sealed class LeakSentinel : IDisposable
         _activeSensitivity = (LeakSensitivity)Math.Clamp(settings.ActiveLeakSensitivity, 0, 2);
         _preset = _presets[_activeSensitivity];
         _memoryLimitBytes = LoadMemoryLimitBytes();
+        // Saved strikes are restored, so a process that leaked before a restart keeps its count.
+        foreach (var record in LeakStrikeService.Load())
+        {
+            _strikes[record.ProcessName] = record.StrikeCount;
+            _strikeRecords[record.ProcessName] = record;
+        }
         StartTimer();
     }
 
@@ -217,7 +224,7 @@ public sealed class LeakSentinel : IDisposable
             var now = DateTimeOffset.UtcNow;
             var snaps = new List<ProcessMemorySnapshot>();
             long totalUserWorkingSets = 0;
-            foreach (var p in Process.GetProcesses())
+            foreach (var p in System.Diagnostics.Process.GetProcesses())
             {
                 // Each Process is disposed after sampling; its Id and name are copied into the
                 // snapshot first.
@@ -284,9 +291,9 @@ public sealed class LeakSentinel : IDisposable
                         leak.Verdict,
                         leak.GrowthBytes,
                         GetStrike(leak.ProcessName),
-                        Action: "Protected — alert only",
-                        Killed: false,
-                        LimitBytes: 0));
+                        ActionTaken: "Protected — alert only",
+                        WasKilled: false,
+                        MemoryLimitBytes: 0));
                     continue;
                 }
 
@@ -299,10 +306,10 @@ public sealed class LeakSentinel : IDisposable
                 // when it reaches the action table. With MaxStrikes of 3, Low and Medium go
                 // straight to their default branch, and High always takes its kill branch unless
                 // MaxStrikes is 1 or less.
-                if (strike < _preset.MaxStrikes)
+                var action = strike < _preset.MaxStrikes ? null : ApplyStrikeAction(leak, strike);
+                SaveStrike(leak, strike, action ?? "Strike recorded");
+                if (action is null)
                     continue;
-
-                var action = ApplyStrikeAction(leak, strike);
 
                 // Cap the working set unless the process was just killed or killing is disabled.
                 var killed = action == "Killed" || action == "Kill — disabled by settings";
@@ -356,7 +363,21 @@ public sealed class LeakSentinel : IDisposable
     private void ClearStrike(string processName)
     {
         lock (_strikes)
+        {
             _strikes.Remove(processName);
+            if (_strikeRecords.Remove(processName))
+                LeakStrikeService.Save(_strikeRecords.Values);
+        }
+    }
+
+    private void SaveStrike(LeakEvaluation leak, int strike, string action)
+    {
+        lock (_strikes)
+        {
+            _strikeRecords[leak.ProcessName] = new LeakStrikeRecord(
+                leak.ProcessName, leak.Pid, strike, DateTime.UtcNow, action);
+            LeakStrikeService.Save(_strikeRecords.Values);
+        }
     }
 
     private bool IsAutoBoostIgnored(string processName)
@@ -428,7 +449,7 @@ public sealed class LeakSentinel : IDisposable
                 {
                     try
                     {
-                        using var proc = Process.GetProcessById(leak.Pid);
+                        using var proc = System.Diagnostics.Process.GetProcessById(leak.Pid);
                         return s.ServiceName.Equals(proc.ProcessName, StringComparison.OrdinalIgnoreCase);
                     }
                     catch { return false; }
@@ -457,7 +478,7 @@ public sealed class LeakSentinel : IDisposable
 
         try
         {
-            using var p = Process.GetProcessById(leak.Pid);
+            using var p = System.Diagnostics.Process.GetProcessById(leak.Pid);
             if (p.PriorityClass != ProcessPriorityClass.BelowNormal)
             {
                 p.PriorityClass = ProcessPriorityClass.BelowNormal;
@@ -479,7 +500,7 @@ public sealed class LeakSentinel : IDisposable
 
         try
         {
-            using var p = Process.GetProcessById(leak.Pid);
+            using var p = System.Diagnostics.Process.GetProcessById(leak.Pid);
             p.Kill();
             return "Killed";
         }

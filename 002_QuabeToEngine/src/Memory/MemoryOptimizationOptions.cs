@@ -2,6 +2,6 @@ namespace QuabeTo.Engine.Memory;
 
 /// <summary>Tuning knobs for process working-set trimming.</summary>
 public sealed record MemoryOptimizationOptions(
-    int MaxProcessesPerRun,
-    int BatchSize,
-    int YieldDelayMs);
+    int Batch,
+    int PerProcessDelayMs,
+    int BatchDelayMs);

@@ -48,3 +48,55 @@ internal struct SYSTEM_POOLTAG
         }
     }
 }
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct IO_COUNTERS
+{
+    internal ulong ReadOperationCount;
+    internal ulong WriteOperationCount;
+    internal ulong OtherOperationCount;
+    internal ulong ReadTransferCount;
+    internal ulong WriteTransferCount;
+    internal ulong OtherTransferCount;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct JOBOBJECT_BASIC_LIMIT_INFORMATION
+{
+    internal long PerProcessUserTimeLimit;
+    internal long PerJobUserTimeLimit;
+    internal uint LimitFlags;
+    internal nuint MinimumWorkingSetSize;
+    internal nuint MaximumWorkingSetSize;
+    internal uint ActiveProcessLimit;
+    internal nuint Affinity;
+    internal uint PriorityClass;
+    internal uint SchedulingClass;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct JOBOBJECT_EXTENDED_LIMIT_INFORMATION
+{
+    internal JOBOBJECT_BASIC_LIMIT_INFORMATION BasicLimitInformation;
+    internal IO_COUNTERS IoInfo;
+    internal nuint ProcessMemoryLimit;
+    internal nuint JobMemoryLimit;
+    internal nuint PeakProcessMemoryUsed;
+    internal nuint PeakJobMemoryUsed;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct LUID
+{
+    internal uint LowPart;
+    internal int HighPart;
+}
+
+/// <summary>TOKEN_PRIVILEGES with room for exactly one privilege.</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct TOKEN_PRIVILEGES
+{
+    internal uint PrivilegeCount;
+    internal LUID Luid;
+    internal uint Attributes;
+}

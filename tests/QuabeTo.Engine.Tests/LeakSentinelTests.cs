@@ -1,0 +1,139 @@
+using System.Diagnostics;
+using QuabeTo.Engine.Memory;
+using QuabeTo.Engine.Profiles;
+using QuabeTo.Engine.Settings;
+
+namespace QuabeTo.Engine.Tests;
+
+public class LeakSentinelTests
+{
+    /// <summary>
+    /// Every sensitivity scans each minute (so the timer stays out of the way of ScanNow), keeps a
+    /// window of 4 samples, strikes on 8 MB of growth and acts from the first strike.
+    /// </summary>
+    private static void SavePresets(LeakSensitivity active, bool killEnabled)
+    {
+        var s = new AppSettings
+        {
+            ActiveLeakSensitivity = (int)active,
+            LeakPassiveIntervalSec = 60, LeakPassiveGrowthMb = 8, LeakPassiveWindowSec = 240, LeakPassiveMaxStrikes = 1,
+            LeakBalancedIntervalSec = 60, LeakBalancedGrowthMb = 8, LeakBalancedWindowSec = 240, LeakBalancedMaxStrikes = 1,
+            LeakAggressiveIntervalSec = 60, LeakAggressiveGrowthMb = 8, LeakAggressiveWindowSec = 240, LeakAggressiveMaxStrikes = 1,
+            LeakPassiveKillEnabled = killEnabled, LeakBalancedKillEnabled = killEnabled, LeakAggressiveKillEnabled = killEnabled,
+            LeakMemoryLimitPercent = 20,
+        };
+        SettingsService.Save(s);
+    }
+
+    private static LeakSentinel NewSentinel()
+    {
+        var sentinel = new LeakSentinel(OtherProcesses.Instance);
+        sentinel.Enabled = false;
+        return sentinel;
+    }
+
+    /// <summary>Grows the process 4 MB before each scan until the sentinel strikes it.</summary>
+    private static LeakDetectedEventArgs DriveToStrike(LeakSentinel sentinel, Grower grower)
+    {
+        LeakDetectedEventArgs? hit = null;
+        EventHandler<LeakDetectedEventArgs> handler = (_, e) => { if (e.Pid == grower.Pid) hit = e; };
+        sentinel.LeakDetected += handler;
+        for (int scan = 0; scan < 12 && hit is null; scan++)
+        {
+            grower.Grow(4);
+            sentinel.ScanNow();
+        }
+        sentinel.LeakDetected -= handler;
+        Assert.NotNull(hit);
+        return hit;
+    }
+
+    [Fact]
+    public void GrowingProcess_IsConfirmedStruckTrimmedAndCapped_AndKeepsStrikesAcrossRestarts()
+    {
+        SavePresets(LeakSensitivity.Medium, killEnabled: false);
+        using var grower = new Grower();
+
+        LeakDetectedEventArgs first;
+        double totalBytes;
+        using (var sentinel = NewSentinel())
+        {
+            first = DriveToStrike(sentinel, grower);
+            totalBytes = sentinel.GetTotalPhysicalRamMb() * 1024 * 1024;
+        }
+
+        Assert.Equal(LeakVerdict.Confirmed, first.Verdict);
+        Assert.Equal(1, first.StrikeCount);
+        Assert.Equal("Trimmed working set", first.ActionTaken);
+        Assert.False(first.WasKilled);
+        Assert.True(first.GrowthBytes >= 8L * 1024 * 1024);
+        Assert.Equal((long)(totalBytes * 20 / 100.0), first.MemoryLimitBytes, 1024.0 * 1024);
+        Assert.Contains($" {first.MemoryLimitBytes} ", grower.Limit("Max data size"));
+
+        var record = Assert.Single(LeakStrikeService.Load(), r => r.ProcessName == grower.Name);
+        Assert.Equal((grower.Pid, 1, "Trimmed working set"), (record.Pid, record.StrikeCount, record.ActionTaken));
+
+        using var restarted = NewSentinel();
+        Assert.Equal(1, restarted.GetStrikes()[grower.Name]);
+        var second = DriveToStrike(restarted, grower);
+        Assert.Equal(2, second.StrikeCount);
+        // Medium's second strike restarts a service of that name, else trims and throttles.
+        Assert.Equal("Trimmed + priority lowered", second.ActionTaken);
+    }
+
+    [Fact]
+    public void StrikeActions_FollowTheSensitivity_WhichIsSaved()
+    {
+        SavePresets(LeakSensitivity.Low, killEnabled: true);
+        using var sentinel = NewSentinel();
+
+        using (var low = new Grower())
+            Assert.Equal("Logged warning", DriveToStrike(sentinel, low).ActionTaken);
+
+        LeakSensitivity? changed = null;
+        sentinel.SensitivityChanged += (_, level) => changed = level;
+        sentinel.SetSensitivity(LeakSensitivity.High);
+        Assert.Equal(LeakSensitivity.High, changed);
+        Assert.Equal((int)LeakSensitivity.High, SettingsService.Load().ActiveLeakSensitivity);
+        using (var reloaded = NewSentinel())
+            Assert.Equal(LeakSensitivity.High, reloaded.ActiveSensitivity);
+
+        using var high = new Grower();
+        Assert.Equal("Trimmed + priority lowered", DriveToStrike(sentinel, high).ActionTaken);
+        Assert.Equal(ProcessPriorityClass.BelowNormal, high.Priority);
+
+        var kill = DriveToStrike(sentinel, high);
+        Assert.Equal(("Killed", true, 0L), (kill.ActionTaken, kill.WasKilled, kill.MemoryLimitBytes));
+        Assert.True(Wait.For(() => high.HasExited));
+    }
+
+    [Fact]
+    public void KillDisabled_NeverKills()
+    {
+        SavePresets(LeakSensitivity.High, killEnabled: false);
+        using var sentinel = NewSentinel();
+        using var grower = new Grower();
+
+        DriveToStrike(sentinel, grower);
+        var second = DriveToStrike(sentinel, grower);
+
+        Assert.Equal("Kill — disabled by settings", second.ActionTaken);
+        Assert.False(grower.HasExited);
+    }
+
+    [Fact]
+    public void FirstScan_ReportsKernelPressure_AndTheRefusedPurgeAtHigh()
+    {
+        SavePresets(LeakSensitivity.High, killEnabled: false);
+        using var sentinel = NewSentinel();
+        KernelPressureEventArgs? pressure = null;
+        sentinel.KernelPressureDetected += (_, e) => pressure = e;
+
+        sentinel.ScanNow();
+
+        Assert.NotNull(pressure);
+        Assert.True(pressure.IsRising);
+        Assert.False(pressure.AutoPurged);
+        Assert.True(pressure.KernelOverheadMb > 20);
+    }
+}

@@ -12,7 +12,7 @@ public static class LicenseActivationService
     private const string ValidateEndpoint = "https://licensing.example/.netlify/functions/validate-ppo-key";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(12) };
 
-    public static async Task<LicenseValidationResult> ValidateAsync(string key, CancellationToken cancellationToken)
+    public static async Task<LicenseValidationResult> ValidateAsync(string key, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(key))
             return new LicenseValidationResult(false, "Please enter your PPO Expert key.");

@@ -1,3 +1,4 @@
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using QuabeTo.Engine.Config;
 using QuabeTo.Engine.Memory;

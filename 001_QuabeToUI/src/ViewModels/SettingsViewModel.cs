@@ -431,6 +431,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         _settings.ShowSettingsSavedConfirmation = value;
         // Calls SettingsService directly rather than Save(), so turning the confirmation off does
         // not flash the saved banner.
+        CarryOverSettingsSavedElsewhere();
         SettingsService.Save(_settings);
     }
 
@@ -1021,6 +1022,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     private void Save()
     {
+        CarryOverSettingsSavedElsewhere();
         SettingsService.Save(_settings);
 
         if (!ShowSettingsSavedConfirmation)
@@ -1031,6 +1033,24 @@ public sealed partial class SettingsViewModel : ObservableObject
         // the first.
         _savedBannerTimer.Stop();
         _savedBannerTimer.Start();
+    }
+
+    /// <summary>
+    /// The dashboard, Leak Sentinel, auto-boost and window positions save their own fields straight
+    /// to the file after this copy was loaded; they are taken from the file so a save here does not
+    /// undo them. The remembered profile is the one the engine runs.
+    /// </summary>
+    private void CarryOverSettingsSavedElsewhere()
+    {
+        var stored = SettingsService.Load();
+        if (_settings.RememberLastProfile)
+            _settings.ActiveProfile = (int)_profileManager.ActiveProfile;
+        _settings.OptimizationProfileEnabled = stored.OptimizationProfileEnabled;
+        _settings.ActiveLeakSensitivity = stored.ActiveLeakSensitivity;
+        _settings.IsExpertMode = stored.IsExpertMode;
+        _settings.AutoBoostEnabled = stored.AutoBoostEnabled;
+        _settings.AutoBoostTargets = stored.AutoBoostTargets;
+        _settings.WindowPositions = stored.WindowPositions;
     }
 
     private void PushPerformanceSettings()

@@ -101,7 +101,9 @@ namespace QuabeTo.UI.Views
 
             _vm.Dashboard.SelectedProfile = profile;
             // Highlighted directly because no Dashboard property change triggers a highlight here.
-            HighlightProfileButtons(profile);
+            // The profile read back is the one the edition allows, so a locked Aggressive stays
+            // unhighlighted.
+            HighlightProfileButtons(_vm.Dashboard.SelectedProfile);
         }
 
         /// <summary>

@@ -1,0 +1,67 @@
+using System.ComponentModel;
+using System.Windows;
+using QuabeTo.UI.ViewModels;
+using QuabeTo.UI.Views;
+
+namespace QuabeTo.UI;
+
+public partial class MainWindow : Window
+{
+    private const double DefaultWidth = 1000;
+    private const double DefaultHeight = 720;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        DataContextChanged += (_, _) =>
+        {
+            if (ViewModel is { } vm)
+                vm.Settings.ResetMainWindowSize = ResetSize;
+        };
+        Activated += (_, _) => UpdateSamplingContext();
+        Deactivated += (_, _) => UpdateSamplingContext();
+        StateChanged += (_, _) => UpdateSamplingContext();
+    }
+
+    private MainViewModel? ViewModel => DataContext as MainViewModel;
+
+    protected override void OnSourceInitialized(EventArgs e)
+    {
+        base.OnSourceInitialized(e);
+        WindowHelper.RestorePosition(this, nameof(MainWindow));
+    }
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        WindowHelper.SavePosition(this, nameof(MainWindow));
+        base.OnClosing(e);
+    }
+
+    private void ResetSize()
+    {
+        WindowState = WindowState.Normal;
+        Width = DefaultWidth;
+        Height = DefaultHeight;
+    }
+
+    // This window has no performance view, so sampling is never in its focused mode.
+    private void UpdateSamplingContext() =>
+        ViewModel?.UpdateSamplingContext(IsActive, WindowState == WindowState.Minimized, false);
+
+    private void Settings_Click(object sender, RoutedEventArgs e) =>
+        ShowSingle(() => new SettingsWindow { DataContext = ViewModel?.Settings });
+
+    private void Info_Click(object sender, RoutedEventArgs e) => ShowSingle(() => new InfoWindow());
+
+    private void AutoBoost_Click(object sender, RoutedEventArgs e) =>
+        ShowSingle(() => new AutoBoostWindow { DataContext = ViewModel?.AutoBoost });
+
+    /// <summary>Brings an open window of the kind forward, else opens a new one.</summary>
+    private void ShowSingle<T>(Func<T> create) where T : Window
+    {
+        var window = OwnedWindows.OfType<T>().FirstOrDefault() ?? create();
+        window.Owner = this;
+        window.Show();
+        window.Activate();
+    }
+}

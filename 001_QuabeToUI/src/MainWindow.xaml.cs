@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Controls;
 using QuabeTo.UI.ViewModels;
 using QuabeTo.UI.Views;
 
@@ -15,8 +16,11 @@ public partial class MainWindow : Window
         InitializeComponent();
         DataContextChanged += (_, _) =>
         {
-            if (ViewModel is { } vm)
-                vm.Settings.ResetMainWindowSize = ResetSize;
+            if (ViewModel is not { } vm)
+                return;
+            vm.Settings.ResetMainWindowSize = ResetSize;
+            SetFeatureTooltips(vm.Settings.FeatureTooltipsEnabled);
+            vm.Settings.FeatureTooltipsEnabledChanged += (_, enabled) => SetFeatureTooltips(enabled);
         };
         Activated += (_, _) => UpdateSamplingContext();
         Deactivated += (_, _) => UpdateSamplingContext();
@@ -35,6 +39,16 @@ public partial class MainWindow : Window
     {
         WindowHelper.SavePosition(this, nameof(MainWindow));
         base.OnClosing(e);
+    }
+
+    /// <summary>Turns the tooltips of every element in this window on or off.</summary>
+    private void SetFeatureTooltips(bool enabled) => SetTooltips(this, enabled);
+
+    private static void SetTooltips(DependencyObject element, bool enabled)
+    {
+        ToolTipService.SetIsEnabled(element, enabled);
+        foreach (var child in LogicalTreeHelper.GetChildren(element).OfType<DependencyObject>())
+            SetTooltips(child, enabled);
     }
 
     private void ResetSize()

@@ -8,7 +8,8 @@ public class MonitoringTests
     public void SystemMonitor_SamplesCpuAndRam_AndFollowsANewInterval()
     {
         var samples = new List<SystemMetrics>();
-        using var monitor = new SystemMonitor(TimeSpan.FromMinutes(10), false, TimeSpan.Zero);
+        // The first sample comes after a short startup delay, so the handler is in place for it.
+        using var monitor = new SystemMonitor(TimeSpan.FromMinutes(10), true, TimeSpan.FromMilliseconds(300));
         monitor.MetricsUpdated += (_, m) => { lock (samples) samples.Add(m); };
 
         Assert.True(Wait.For(() => { lock (samples) return samples.Count >= 1; }));

@@ -10,7 +10,8 @@
  *   - A job's ProcessMemoryLimit, once a process is assigned, becomes that process's RLIMIT_DATA.
  *   - Handles not made here (such as .NET's Process.Handle) are refused by NtSetInformationProcess
  *     and GetProcessIoCounters.
- *   - SystemPoolTagInformation: one tag per line of /proc/slabinfo.
+ *   - SystemPoolTagInformation from /proc/slabinfo: one entry per tag, summing the slab caches
+ *     that share it.
  *   - The standby-list purge and token privileges are refused: Linux gives no such control.
  *   - There is no desktop: the foreground window belongs to the process whose id is in the
  *     environment variable FOREGROUND_PID, and EnumWindows lists just that window.
@@ -290,8 +291,9 @@ struct pooltag {
 };
 
 /*
- * One tag per slab cache: the first four characters of its name; its active objects are the
+ * A slab cache's tag is the first four characters of its name; its active objects are the
  * allocations (slabs report no frees) and active objects times object size the bytes in use.
+ * Caches that share a tag are summed into one entry, as Windows gives one entry per tag.
  */
 static uint32_t query_pool_tags(void *buffer, uint32_t length, uint32_t *return_length)
 {
@@ -308,6 +310,17 @@ static uint32_t query_pool_tags(void *buffer, uint32_t length, uint32_t *return_
             continue;
         if (sscanf(line, "%127s %llu %llu %llu", name, &active, &total, &size) != 4)
             continue;
+        uint32_t code = 0;
+        for (int i = 0; i < 4 && name[i]; i++)
+            code |= (uint32_t)(unsigned char)name[i] << (8 * i);
+        uint32_t i = 0;
+        while (i < count && tags[i].tag != code)
+            i++;
+        if (i < count) {
+            tags[i].nonpaged_allocs += (uint32_t)active;
+            tags[i].nonpaged_used += active * size;
+            continue;
+        }
         if (count == capacity) {
             capacity = capacity ? capacity * 2 : 256;
             struct pooltag *grown = realloc(tags, capacity * sizeof *tags);
@@ -318,9 +331,7 @@ static uint32_t query_pool_tags(void *buffer, uint32_t length, uint32_t *return_
             }
             tags = grown;
         }
-        struct pooltag tag = { 0 };
-        for (int i = 0; i < 4 && name[i]; i++)
-            tag.tag |= (uint32_t)(unsigned char)name[i] << (8 * i);
+        struct pooltag tag = { .tag = code };
         tag.nonpaged_allocs = (uint32_t)active;
         tag.nonpaged_used = active * size;
         tags[count++] = tag;

@@ -129,7 +129,28 @@ public class LeakSentinelTests
         KernelPressureEventArgs? pressure = null;
         sentinel.KernelPressureDetected += (_, e) => pressure = e;
 
-        sentinel.ScanNow();
+        // The sentinel's kernel overhead is used memory less the working sets it can see. A file
+        // in /dev/shm is used memory in no working set: hold, for the scan only, enough of it to
+        // put that overhead past 20 MB, however little the machine has in use.
+        var held = $"/dev/shm/qbt-{Guid.NewGuid():N}";
+        try
+        {
+            var meminfo = File.ReadLines("/proc/meminfo").ToDictionary(
+                l => l[..l.IndexOf(':')], l => long.Parse(l.Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]) / 1024);
+            long workingSets = 0;
+            foreach (var p in System.Diagnostics.Process.GetProcesses())
+                using (p) try { workingSets += p.WorkingSet64; } catch (InvalidOperationException) { }
+            var holdMb = Math.Max(0, workingSets / (1024 * 1024) - (meminfo["MemTotal"] - meminfo["MemAvailable"])) + 20 + 64;
+            using (var file = File.Create(held))
+                for (var chunk = new byte[1024 * 1024]; holdMb-- > 0;)
+                    file.Write(chunk);
+
+            sentinel.ScanNow();
+        }
+        finally
+        {
+            File.Delete(held);
+        }
 
         Assert.NotNull(pressure);
         Assert.True(pressure.IsRising);

@@ -74,4 +74,23 @@ public class ProfileManagerTests
         manager.SetProfile(ProfileMode.Passive);
         Assert.Equal(4, runs);
     }
+
+    [Fact]
+    public void AutoBoostWhileOptimizationIsOff_ChangesNoPriority_UntilTurnedBackOn()
+    {
+        using var other = new Grower();
+        using var target = new Grower();
+        var manager = new ProfileManager(OtherProcesses.Instance);
+        manager.SwitchProfile(ProfileMode.Balanced);
+        manager.SetOptimizationEnabled(false);
+        bool? escalated = null;
+        manager.AutoBoostEscalationChanged += (_, on) => escalated = on;
+
+        manager.OnAutoBoostChanged(new HashSet<string>([target.Name]), anyRunning: true);
+        Assert.True(escalated);
+        Assert.Equal((ProcessPriorityClass.Normal, ProcessPriorityClass.Normal), (other.Priority, target.Priority));
+
+        manager.SetOptimizationEnabled(true);
+        Assert.Equal((ProcessPriorityClass.BelowNormal, ProcessPriorityClass.High), (other.Priority, target.Priority));
+    }
 }

@@ -183,10 +183,15 @@ public sealed class ProfileManager
         var wasActive = _boostActive;
         _boostActive = anyRunning;
 
-        ApplyProfileGovernance();
+        // While optimization is off no priority changes; SetOptimizationEnabled(true) raises the
+        // recorded targets.
+        if (_optimizationEnabled)
+        {
+            ApplyProfileGovernance();
 
-        if (_boostActive)
-            PriorityShifter.ElevateToHigh(_runningBoostTargets);
+            if (_boostActive)
+                PriorityShifter.ElevateToHigh(_runningBoostTargets);
+        }
 
         // Raised only when boost turns on or off, not when the set of running targets merely
         // changes.

@@ -316,12 +316,7 @@ static uint32_t query_pool_tags(void *buffer, uint32_t length, uint32_t *return_
         uint32_t i = 0;
         while (i < count && tags[i].tag != code)
             i++;
-        if (i < count) {
-            tags[i].nonpaged_allocs += (uint32_t)active;
-            tags[i].nonpaged_used += active * size;
-            continue;
-        }
-        if (count == capacity) {
+        if (i == count && count == capacity) {
             capacity = capacity ? capacity * 2 : 256;
             struct pooltag *grown = realloc(tags, capacity * sizeof *tags);
             if (!grown) {
@@ -331,10 +326,10 @@ static uint32_t query_pool_tags(void *buffer, uint32_t length, uint32_t *return_
             }
             tags = grown;
         }
-        struct pooltag tag = { .tag = code };
-        tag.nonpaged_allocs = (uint32_t)active;
-        tag.nonpaged_used = active * size;
-        tags[count++] = tag;
+        if (i == count)
+            tags[count++] = (struct pooltag){ .tag = code };
+        tags[i].nonpaged_allocs += (uint32_t)active;
+        tags[i].nonpaged_used += active * size;
     }
     fclose(f);
 

@@ -5,8 +5,9 @@
  * has, and refuses what Linux cannot do:
  *   - GlobalMemoryStatusEx from /proc/meminfo; GetSystemTimes from /proc/stat (kernel time
  *     includes idle time, as on Windows).
- *   - OpenProcess gives a handle for a live pid and none otherwise; CloseHandle frees it; a
- *     working-set trim is accepted for a live process and refused otherwise.
+ *   - OpenProcess gives a handle for a live pid and none otherwise; CloseHandle frees it. As on
+ *     Windows, a handle serves only calls its access rights allow: a working-set trim needs
+ *     PROCESS_SET_QUOTA, a job assignment PROCESS_SET_QUOTA and PROCESS_TERMINATE.
  *   - A job's ProcessMemoryLimit, once a process is assigned, becomes that process's RLIMIT_DATA.
  *   - Handles not made here (such as .NET's Process.Handle) are refused by NtSetInformationProcess
  *     and GetProcessIoCounters.
@@ -40,6 +41,8 @@ typedef void *HANDLE;
 #define SYSTEM_POOLTAG_INFORMATION 22
 #define JOB_EXTENDED_LIMIT_INFORMATION 9
 #define JOB_OBJECT_LIMIT_PROCESS_MEMORY 0x100u
+#define PROCESS_TERMINATE 0x0001u
+#define PROCESS_SET_QUOTA 0x0100u
 
 /* ---- handles: a small table; a handle is a tagged slot number, so no pid can look like one ---- */
 
@@ -51,6 +54,7 @@ enum kind { FREE = 0, PROCESS_HANDLE, JOB_HANDLE };
 struct object {
     enum kind kind;
     pid_t pid;           /* PROCESS_HANDLE */
+    uint32_t access;     /* PROCESS_HANDLE */
     uint32_t limit_flags; /* JOB_HANDLE */
     uint64_t process_memory_limit;
 };
@@ -176,11 +180,10 @@ BOOL GetSystemTimes(uint64_t *idle_time, uint64_t *kernel_time, uint64_t *user_t
 
 HANDLE OpenProcess(uint32_t access, BOOL inherit, uint32_t pid)
 {
-    (void)access;
     (void)inherit;
     if (!is_live((pid_t)pid))
         return NULL;
-    struct object process = { .kind = PROCESS_HANDLE, .pid = (pid_t)pid };
+    struct object process = { .kind = PROCESS_HANDLE, .pid = (pid_t)pid, .access = access };
     return new_handle(process);
 }
 
@@ -211,7 +214,8 @@ BOOL SetProcessWorkingSetSize(HANDLE process, intptr_t minimum, intptr_t maximum
     (void)minimum;
     (void)maximum;
     struct object object;
-    return get_object(process, PROCESS_HANDLE, &object) && is_live(object.pid);
+    return get_object(process, PROCESS_HANDLE, &object) && (object.access & PROCESS_SET_QUOTA) &&
+           is_live(object.pid);
 }
 
 BOOL GetProcessIoCounters(HANDLE process, void *counters)
@@ -266,7 +270,7 @@ BOOL AssignProcessToJobObject(HANDLE job, HANDLE process)
 {
     struct object job_object, process_object;
     if (!get_object(job, JOB_HANDLE, &job_object) || !get_object(process, PROCESS_HANDLE, &process_object) ||
-        !is_live(process_object.pid))
+        (~process_object.access & (PROCESS_SET_QUOTA | PROCESS_TERMINATE)) || !is_live(process_object.pid))
         return 0;
     if (!(job_object.limit_flags & JOB_OBJECT_LIMIT_PROCESS_MEMORY))
         return 1;

@@ -9,16 +9,16 @@ public class LeakSentinelTests
 {
     /// <summary>
     /// Every sensitivity scans each minute (so the timer stays out of the way of ScanNow), keeps a
-    /// window of 4 samples, strikes on 8 MB of growth and acts from the first strike.
+    /// window of 4 samples, strikes on 8 MB of growth and may kill from the given strike on.
     /// </summary>
-    private static void SavePresets(LeakSensitivity active, bool killEnabled)
+    private static void SavePresets(LeakSensitivity active, bool killEnabled, int maxStrikes = 1)
     {
         var s = new AppSettings
         {
             ActiveLeakSensitivity = (int)active,
-            LeakPassiveIntervalSec = 60, LeakPassiveGrowthMb = 8, LeakPassiveWindowSec = 240, LeakPassiveMaxStrikes = 1,
-            LeakBalancedIntervalSec = 60, LeakBalancedGrowthMb = 8, LeakBalancedWindowSec = 240, LeakBalancedMaxStrikes = 1,
-            LeakAggressiveIntervalSec = 60, LeakAggressiveGrowthMb = 8, LeakAggressiveWindowSec = 240, LeakAggressiveMaxStrikes = 1,
+            LeakPassiveIntervalSec = 60, LeakPassiveGrowthMb = 8, LeakPassiveWindowSec = 240, LeakPassiveMaxStrikes = maxStrikes,
+            LeakBalancedIntervalSec = 60, LeakBalancedGrowthMb = 8, LeakBalancedWindowSec = 240, LeakBalancedMaxStrikes = maxStrikes,
+            LeakAggressiveIntervalSec = 60, LeakAggressiveGrowthMb = 8, LeakAggressiveWindowSec = 240, LeakAggressiveMaxStrikes = maxStrikes,
             LeakPassiveKillEnabled = killEnabled, LeakBalancedKillEnabled = killEnabled, LeakAggressiveKillEnabled = killEnabled,
             LeakMemoryLimitPercent = 20,
         };
@@ -108,6 +108,18 @@ public class LeakSentinelTests
     }
 
     [Fact]
+    public void Strikes_TakeTheMilderStepsFirst_AndKillOnlyAtMaxStrikes()
+    {
+        SavePresets(LeakSensitivity.Low, killEnabled: true, maxStrikes: 4);
+        using var sentinel = NewSentinel();
+        using var grower = new Grower();
+
+        var actions = Enumerable.Range(0, 4).Select(_ => DriveToStrike(sentinel, grower).ActionTaken).ToArray();
+
+        Assert.Equal(["Logged warning", "Trimmed working set", "Persistent alert", "Killed"], actions);
+    }
+
+    [Fact]
     public void KillDisabled_NeverKills()
     {
         SavePresets(LeakSensitivity.High, killEnabled: false);
@@ -122,7 +134,7 @@ public class LeakSentinelTests
     }
 
     [Fact]
-    public void FirstScan_ReportsKernelPressure_AndTheRefusedPurgeAtHigh()
+    public void KernelPressure_RisingSinceTheLastScan_IsReported_WithTheRefusedPurgeAtHigh()
     {
         SavePresets(LeakSensitivity.High, killEnabled: false);
         using var sentinel = NewSentinel();
@@ -130,13 +142,15 @@ public class LeakSentinelTests
         sentinel.KernelPressureDetected += (_, e) => pressure = e;
 
         // The sentinel's kernel overhead is used memory less the working sets it can see. A file
-        // in /dev/shm is used memory in no working set: hold, for the scan only, enough of it to
-        // put that overhead past 20 MB, however little the machine has in use.
+        // in /dev/shm is used memory in no working set: hold, for the second scan only, enough of
+        // it to raise that overhead 20 MB past the first scan's, however little the machine has
+        // in use.
         var held = $"/dev/shm/qbt-{Guid.NewGuid():N}";
         try
         {
             var meminfo = File.ReadLines("/proc/meminfo").ToDictionary(
                 l => l[..l.IndexOf(':')], l => long.Parse(l.Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]) / 1024);
+            sentinel.ScanNow();
             long workingSets = 0;
             foreach (var p in System.Diagnostics.Process.GetProcesses())
                 using (p) try { workingSets += p.WorkingSet64; } catch (InvalidOperationException) { }

@@ -98,6 +98,24 @@ public class ProcessTests
     }
 
     [Fact]
+    public void ProcessSnapshotService_TicksNeverOverlap_WhenOneOutlastsTheInterval()
+    {
+        var gate = new object();
+        int running = 0, most = 0, ticks = 0;
+        using (var service = new ProcessSnapshotService(TimeSpan.FromMilliseconds(20)))
+        {
+            service.SnapshotReady += (_, _) =>
+            {
+                lock (gate) most = Math.Max(most, ++running);
+                Thread.Sleep(200);
+                lock (gate) { running--; ticks++; }
+            };
+            Assert.True(Wait.For(() => { lock (gate) return ticks >= 5; }));
+        }
+        Assert.Equal(1, most);
+    }
+
+    [Fact]
     public void PriorityShifter_And_IoController_ActOnlyOutsideTheSafelist()
     {
         using var grower = new Grower();

@@ -65,8 +65,10 @@ public sealed partial class AutoBoostViewModel : ObservableObject
     [RelayCommand]
     private void AddTypedTarget()
     {
-        // "C:\Games\game.exe" and "game" both name the process game.
-        var name = Path.GetFileNameWithoutExtension(NewTargetName.Trim('"', ' '));
+        // "C:\Games\game.exe" and "game" both name the process game; only ".exe" is cut, so
+        // my.app stays my.app.
+        var name = Path.GetFileName(NewTargetName.Trim('"', ' '));
+        if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name = name[..^4];
         if (string.IsNullOrWhiteSpace(name))
             return;
         AddTarget(new AutoBoostTarget { ProcessName = name, DisplayName = name });

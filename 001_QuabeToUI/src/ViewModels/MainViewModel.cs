@@ -51,10 +51,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             SettingsService.Save(loaded);
         }
 
-        // The base interval used by adaptive sampling is kept within 50–5000 ms.
+        // The base interval used by adaptive sampling, and the monitor's first one, is kept
+        // within 50–5000 ms.
         _baseGraphIntervalMs = Math.Clamp(loaded.GraphUpdateIntervalMs, 50, 5000);
         _monitor = new SystemMonitor(
-            TimeSpan.FromMilliseconds(loaded.GraphUpdateIntervalMs),
+            TimeSpan.FromMilliseconds(_baseGraphIntervalMs),
             loaded.LightweightStartupEnabled,
             TimeSpan.FromSeconds(loaded.LightweightStartupDelaySeconds));
         _processService = new ProcessSnapshotService(TimeSpan.FromSeconds(2));

@@ -1023,9 +1023,8 @@ public sealed partial class SettingsViewModel : ObservableObject
     private void Save()
     {
         CarryOverSettingsSavedElsewhere();
-        SettingsService.Save(_settings);
-
-        if (!ShowSettingsSavedConfirmation)
+        // The saved banner shows only when the file was written.
+        if (!SettingsService.Save(_settings) || !ShowSettingsSavedConfirmation)
             return;
 
         SavedIndicatorVisible = true;

@@ -90,7 +90,8 @@ public sealed class LeakSentinel : IDisposable
         StartTimer();
     }
 
-    private double _prevKernelOverheadMb;
+    // No baseline until the first scan has measured one; nothing exceeds infinity.
+    private double _prevKernelOverheadMb = double.PositiveInfinity;
 
     public bool Enabled
     {
@@ -136,9 +137,11 @@ public sealed class LeakSentinel : IDisposable
             _autoBoostIgnored.Clear();
             foreach (var raw in processNames)
             {
-                // Names are reduced to the bare file name without extension and surrounding
-                // quotes, for example "C:\x\app.exe" becomes app, to match Process.ProcessName.
-                var name = Path.GetFileNameWithoutExtension(raw?.Trim('"', ' ') ?? string.Empty);
+                // Names are reduced to the bare file name without ".exe" and surrounding quotes,
+                // for example "C:\x\app.exe" becomes app and my.app stays, to match
+                // Process.ProcessName.
+                var name = Path.GetFileName(raw?.Trim('"', ' ') ?? string.Empty);
+                if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name = name[..^4];
                 if (!string.IsNullOrWhiteSpace(name))
                     _autoBoostIgnored.Add(name);
             }
@@ -212,7 +215,7 @@ public sealed class LeakSentinel : IDisposable
 
     /// <summary>
     /// Ticks run on thread-pool threads and can overlap with each other or with ScanNow. Only the
-    /// strike and ignore collections are locked.
+    /// strike, ignore and capped-pid collections are locked.
     /// </summary>
     private void RunScan(bool requireEnabled)
     {
@@ -281,9 +284,8 @@ public sealed class LeakSentinel : IDisposable
                     continue;
                 }
 
-                // A confirmed leak in a protected process only raises an alert.
-                if (_safelist.Contains(leak.ProcessName, StringComparer.OrdinalIgnoreCase)
-                    && leak.Verdict == LeakVerdict.Confirmed)
+                // A leak in a protected process, whatever its verdict, only raises an alert.
+                if (_safelist.Contains(leak.ProcessName, StringComparer.OrdinalIgnoreCase))
                 {
                     LeakDetected?.Invoke(this, new LeakDetectedEventArgs(
                         leak.ProcessName,
@@ -302,26 +304,25 @@ public sealed class LeakSentinel : IDisposable
                 // strikes.
                 var strike = IncrementStrike(leak.ProcessName);
 
-                // No action is taken below MaxStrikes, so strike is always at least MaxStrikes
-                // when it reaches the action table. With MaxStrikes of 3, Low and Medium go
-                // straight to their default branch, and High always takes its kill branch unless
-                // MaxStrikes is 1 or less.
-                var action = strike < _preset.MaxStrikes ? null : ApplyStrikeAction(leak, strike);
-                SaveStrike(leak, strike, action ?? "Strike recorded");
-                if (action is null)
-                    continue;
+                // Each strike takes the next step of the sensitivity's action table, so the milder
+                // steps come first; the kill branch waits until strike reaches MaxStrikes.
+                var action = ApplyStrikeAction(leak, strike);
+                SaveStrike(leak, strike, action);
 
                 // Cap the working set unless the process was just killed or killing is disabled.
                 var killed = action == "Killed" || action == "Kill — disabled by settings";
                 long limitApplied = 0;
                 // Each pid is capped at most once. _limitedPids is never pruned, so a later
                 // process that reuses the same pid is skipped.
-                if (!killed && _memoryLimitBytes > 0 && !_limitedPids.Contains(leak.Pid))
+                lock (_limitedPids)
                 {
-                    if (MemoryLimiter.ApplyLimit(leak.Pid, _memoryLimitBytes))
+                    if (!killed && _memoryLimitBytes > 0 && !_limitedPids.Contains(leak.Pid))
                     {
-                        _limitedPids.Add(leak.Pid);
-                        limitApplied = _memoryLimitBytes;
+                        if (MemoryLimiter.ApplyLimit(leak.Pid, _memoryLimitBytes))
+                        {
+                            _limitedPids.Add(leak.Pid);
+                            limitApplied = _memoryLimitBytes;
+                        }
                     }
                 }
 
@@ -406,7 +407,8 @@ public sealed class LeakSentinel : IDisposable
             case 2:
                 return TrimProcess(leak.Pid) ? "Trimmed working set" : "Trim failed";
             default:
-                return _preset.KillEnabled
+                return strike < _preset.MaxStrikes ? "Persistent alert"
+                    : _preset.KillEnabled
                     ? TryKill(leak)
                     : "Persistent alert — kill disabled";
         }
@@ -421,7 +423,8 @@ public sealed class LeakSentinel : IDisposable
             case 2:
                 return TryRestartOrThrottle(leak);
             default:
-                return _preset.KillEnabled
+                return strike < _preset.MaxStrikes ? TryRestartOrThrottle(leak)
+                    : _preset.KillEnabled
                     ? TryKill(leak)
                     : "Kill — disabled by settings";
         }
@@ -429,7 +432,7 @@ public sealed class LeakSentinel : IDisposable
 
     private string ApplyHigh(LeakEvaluation leak, int strike)
     {
-        if (strike == 1)
+        if (strike == 1 || strike < _preset.MaxStrikes)
             return TrimAndThrottle(leak);
 
         return _preset.KillEnabled ? TryKill(leak) : "Kill — disabled by settings";
@@ -440,11 +443,13 @@ public sealed class LeakSentinel : IDisposable
     private string TryRestartOrThrottle(LeakEvaluation leak)
     {
         // If it's a Windows service, restart the whole service.
+        System.ServiceProcess.ServiceController[] services = [];
         try
         {
             // A service is matched when its service name equals the process name. A shared host
             // process can therefore match an unrelated service of the same name.
-            var svc = System.ServiceProcess.ServiceController.GetServices()
+            services = System.ServiceProcess.ServiceController.GetServices();
+            var svc = services
                 .FirstOrDefault(s =>
                 {
                     try
@@ -458,14 +463,28 @@ public sealed class LeakSentinel : IDisposable
             if (svc != null && svc.CanStop)
             {
                 svc.Stop();
-                // If the service does not stop within 10 s, WaitForStatus throws. The service is
-                // then left stopping, and the code falls back to trim and throttle.
-                svc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
-                svc.Start();
-                return "Service restarted";
+                try
+                {
+                    // If the service does not stop within 10 s, WaitForStatus throws, and so does a
+                    // failed Start. The failed restart is then reported with the state the service
+                    // was left in.
+                    svc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
+                    svc.Start();
+                    return "Service restarted";
+                }
+                catch
+                {
+                    svc.Refresh();
+                    return $"Service restart failed — left {svc.Status}";
+                }
             }
         }
         catch { }
+        finally
+        {
+            foreach (var service in services)
+                service.Dispose();
+        }
 
         // Fallback: trim and drop priority.
         return TrimAndThrottle(leak);
@@ -494,7 +513,8 @@ public sealed class LeakSentinel : IDisposable
 
     private string TryKill(LeakEvaluation leak)
     {
-        // Checked again because the earlier safelist shortcut covers Confirmed verdicts only.
+        // Checked again here, at the last step; the earlier safelist shortcut already turns
+        // protected processes away.
         if (_safelist.Contains(leak.ProcessName, StringComparer.OrdinalIgnoreCase))
             return "Protected — alert only";
 
@@ -525,8 +545,7 @@ public sealed class LeakSentinel : IDisposable
         var kernelMb = Math.Max(0, usedMb - userMb);
 
         // Compares against the previous scan only, so a slow climb below 20 MB per scan never
-        // fires. The first scan after construction starts from 0, so it fires whenever kernel
-        // overhead exceeds 20 MB.
+        // fires. The first scan after construction only sets the baseline.
         var spiked = kernelMb > _prevKernelOverheadMb + 20; // 20MB growth threshold
         _prevKernelOverheadMb = kernelMb;
 

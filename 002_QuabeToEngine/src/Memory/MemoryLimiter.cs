@@ -46,9 +46,9 @@ internal static class MemoryLimiter
                 Marshal.FreeHGlobal(infoPtr);
             }
 
-            // AssignProcessToJobObject needs SetQuota and SetInformation access on the process.
+            // AssignProcessToJobObject needs SetQuota and Terminate access on the process.
             hProcess = NativeMethods.OpenProcess(
-                NativeConstants.ProcessAccessFlags.SetQuota | NativeConstants.ProcessAccessFlags.SetInformation,
+                NativeConstants.ProcessAccessFlags.SetQuota | NativeConstants.ProcessAccessFlags.Terminate,
                 false,
                 pid);
 
@@ -63,10 +63,11 @@ internal static class MemoryLimiter
         }
         finally
         {
-            // Only the process handle is closed here; the job handle stays open after the method
-            // returns.
+            // Both handles are closed; a job keeps its limit while a process is assigned to it.
             if (hProcess != IntPtr.Zero)
                 NativeMethods.CloseHandle(hProcess);
+            if (hJob != IntPtr.Zero)
+                NativeMethods.CloseHandle(hJob);
         }
     }
 }

@@ -33,9 +33,11 @@ public sealed class ActivityTracker : IDisposable
         lock (_lock)
         {
             // The set is replaced whole rather than edited, so a tick that copied the reference
-            // under the lock sees either the old set or the new one.
+            // under the lock sees either the old set or the new one. Only ".exe" is cut, so
+            // my.app stays my.app.
             _targets = new HashSet<string>(
-                processNames.Select(n => Path.GetFileNameWithoutExtension(n.Trim('"', ' '))),
+                processNames.Select(n => Path.GetFileName(n.Trim('"', ' ')))
+                    .Select(n => n.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? n[..^4] : n),
                 StringComparer.OrdinalIgnoreCase);
         }
     }
@@ -127,10 +129,11 @@ public sealed class ActivityTracker : IDisposable
             }
 
             _lastRunning = running;
-        }
 
-        // Raised outside the lock. The flag is true when at least one target is running.
-        Changed?.Invoke(this, new AutoBoostChangedEventArgs(running, running.Count > 0));
+            // Raised inside the lock, so overlapping ticks deliver their changes in order. The
+            // flag is true when at least one target is running.
+            Changed?.Invoke(this, new AutoBoostChangedEventArgs(running, running.Count > 0));
+        }
     }
 
     public void Dispose()

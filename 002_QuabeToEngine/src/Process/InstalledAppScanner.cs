@@ -707,9 +707,10 @@ public static class InstalledAppScanner
         // Remove ',0' icon index suffix Windows sometimes adds.
         int comma = raw.LastIndexOf(',');
         // Only a numeric suffix is removed, so "C:\\app.exe,0" becomes "C:\\app.exe" while a comma
-        // inside a folder name is kept.
+        // inside a folder name is kept. A quoted path before the index, as in
+        // "\"C:\\app.exe\",0", then sheds its closing quote.
         if (comma > 0 && int.TryParse(raw[(comma + 1)..], out _))
-            raw = raw[..comma];
+            raw = raw[..comma].Trim('"', ' ');
 
         // Non-exe targets such as .ico files, and paths that do not exist, give null.
         return raw.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && File.Exists(raw)

@@ -26,6 +26,8 @@ public sealed class ProcessSnapshotService : IDisposable
     private Dictionary<int, PrevEntry> _next = new();
     private readonly Dictionary<int, string> _publisherCache = new();
     private readonly object _lock = new();
+    // 1 while a tick runs; a tick that finds one running is skipped, so ticks never overlap.
+    private int _ticking;
 
     private volatile HashSet<int> _visibleWindowPids = new HashSet<int>();
 
@@ -74,6 +76,7 @@ public sealed class ProcessSnapshotService : IDisposable
 
     private void Tick(object? _)
     {
+        if (Interlocked.Exchange(ref _ticking, 1) == 1) return;
         try
         {
             IReadOnlySet<string> guarded;
@@ -263,6 +266,7 @@ public sealed class ProcessSnapshotService : IDisposable
             SnapshotReady?.Invoke(this, list.ToArray());
         }
         catch { }
+        finally { Volatile.Write(ref _ticking, 0); }
     }
 
     private static HashSet<int> BuildVisibleWindowPidSet()

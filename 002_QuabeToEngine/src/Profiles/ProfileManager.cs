@@ -141,13 +141,14 @@ public sealed class ProfileManager
     }
 
     /// <summary>
-    /// Strips quotes, spaces, folder and extension, so "\"C:\Games\app.exe\"" becomes "app". This
-    /// writes the same field as SetAutoBoostTargets, and the last call wins.
+    /// Strips quotes, spaces, folder and ".exe", so "\"C:\Games\app.exe\"" becomes "app" and
+    /// "my.app" stays. This writes the same field as SetAutoBoostTargets, and the last call wins.
     /// </summary>
     public void SetFocusTargets(IReadOnlySet<string> targets)
     {
         _autoBoostTargets = new HashSet<string>(
-            targets.Select(t => Path.GetFileNameWithoutExtension(t.Trim('"', ' '))),
+            targets.Select(t => Path.GetFileName(t.Trim('"', ' ')))
+                .Select(t => t.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? t[..^4] : t),
             StringComparer.OrdinalIgnoreCase);
     }
 

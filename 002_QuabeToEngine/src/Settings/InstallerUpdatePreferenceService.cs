@@ -72,18 +72,14 @@ namespace QuabeTo.Engine.Settings
 
         /// <summary>
         /// Keeps or removes a data file.
-        /// Missing files are silently skipped.
+        /// Missing files are silently skipped; a failed delete throws, so the pending flag stays set.
         /// </summary>
         private static void ApplyFilePolicy(string dataDir, string fileName, bool keep)
         {
             if (keep) return;
 
-            try
-            {
-                var path = Path.Combine(dataDir, fileName);
-                if (File.Exists(path)) File.Delete(path);
-            }
-            catch { }
+            var path = Path.Combine(dataDir, fileName);
+            if (File.Exists(path)) File.Delete(path);
         }
 
         /// <summary>Reads an integer registry value, returning <paramref name="fallback"/> on failure.</summary>

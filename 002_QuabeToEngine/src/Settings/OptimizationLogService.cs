@@ -67,9 +67,9 @@ namespace QuabeTo.Engine.Settings
                         await Task.Delay(2000, token);
                         Directory.CreateDirectory(_dir);
                         var json = JsonSerializer.Serialize(snapshot, _opts);
-                        // The token is also passed to the write, so a newer Save can cancel one
-                        // already in progress.
-                        await File.WriteAllTextAsync(_path, json, token);
+                        // Once begun, the write is not cancelled, so a newer Save never leaves a
+                        // half-written file.
+                        await File.WriteAllTextAsync(_path, json);
                     }
                     catch { }
                 }, token);

@@ -45,14 +45,16 @@ namespace QuabeTo.Engine.Settings
             catch { return new AppSettings(); }
         }
 
-        public static void Save(AppSettings settings)
+        /// <summary>False when the file could not be written, such as when it is locked.</summary>
+        public static bool Save(AppSettings settings)
         {
             try
             {
                 Directory.CreateDirectory(_dir);
                 File.WriteAllText(_path, JsonSerializer.Serialize(settings, _opts));
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         /// <summary>Migrates legacy FocusTargets list into AutoBoostTargets and normalises field defaults.</summary>
@@ -123,9 +125,10 @@ namespace QuabeTo.Engine.Settings
             {
                 foreach (var raw in s.FocusTargets)
                 {
-                    // Strips quotes and spaces, then any path and extension, so "C:\x\game.exe"
-                    // becomes "game".
-                    var name = Path.GetFileNameWithoutExtension(raw.Trim('"', ' '));
+                    // Strips quotes and spaces, then any path and ".exe", so "C:\x\game.exe"
+                    // becomes "game" and "my.app" stays.
+                    var name = Path.GetFileName(raw.Trim('"', ' '));
+                    if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name = name[..^4];
                     if (!s.AutoBoostTargets.Any(t => t.ProcessName.Equals(name, StringComparison.OrdinalIgnoreCase)))
                         s.AutoBoostTargets.Add(new AutoBoostTarget
                         {

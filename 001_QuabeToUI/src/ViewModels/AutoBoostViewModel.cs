@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using QuabeTo.Engine.Process;
@@ -65,10 +64,8 @@ public sealed partial class AutoBoostViewModel : ObservableObject
     [RelayCommand]
     private void AddTypedTarget()
     {
-        // "C:\Games\game.exe" and "game" both name the process game; only ".exe" is cut, so
-        // my.app stays my.app.
-        var name = Path.GetFileName(NewTargetName.Trim('"', ' '));
-        if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name = name[..^4];
+        // "C:\Games\game.exe" and "game" both name the process game.
+        var name = ActivityTracker.ToProcessName(NewTargetName);
         if (string.IsNullOrWhiteSpace(name))
             return;
         AddTarget(new AutoBoostTarget { ProcessName = name, DisplayName = name });

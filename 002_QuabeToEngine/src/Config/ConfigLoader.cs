@@ -22,9 +22,7 @@ public static class ConfigLoader
                 if (!line.StartsWith("- ") && !line.StartsWith("* "))
                     continue;
 
-                var name = line[2..].Trim().Trim('`').Trim();
-                if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
-                    name = name[..^4];
+                var name = Process.ActivityTracker.ToProcessName(line[2..].Trim().Trim('`').Trim());
                 if (name.Length > 0)
                     names.Add(name);
             }

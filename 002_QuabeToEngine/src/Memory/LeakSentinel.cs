@@ -137,11 +137,8 @@ public sealed class LeakSentinel : IDisposable
             _autoBoostIgnored.Clear();
             foreach (var raw in processNames)
             {
-                // Names are reduced to the bare file name without ".exe" and surrounding quotes,
-                // for example "C:\x\app.exe" becomes app and my.app stays, to match
-                // Process.ProcessName.
-                var name = Path.GetFileName(raw?.Trim('"', ' ') ?? string.Empty);
-                if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name = name[..^4];
+                // Names are reduced to the process name, for example "C:\x\app.exe" becomes app.
+                var name = Process.ActivityTracker.ToProcessName(raw ?? string.Empty);
                 if (!string.IsNullOrWhiteSpace(name))
                     _autoBoostIgnored.Add(name);
             }

@@ -33,13 +33,19 @@ public sealed class ActivityTracker : IDisposable
         lock (_lock)
         {
             // The set is replaced whole rather than edited, so a tick that copied the reference
-            // under the lock sees either the old set or the new one. Only ".exe" is cut, so
-            // my.app stays my.app.
-            _targets = new HashSet<string>(
-                processNames.Select(n => Path.GetFileName(n.Trim('"', ' ')))
-                    .Select(n => n.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? n[..^4] : n),
-                StringComparer.OrdinalIgnoreCase);
+            // under the lock sees either the old set or the new one.
+            _targets = new HashSet<string>(processNames.Select(ToProcessName), StringComparer.OrdinalIgnoreCase);
         }
+    }
+
+    /// <summary>
+    /// The process name a target gives: quotes, spaces and folder are dropped and only ".exe" is
+    /// cut, so "C:\x\app.exe" gives app and my.app stays my.app, as Process.ProcessName has it.
+    /// </summary>
+    public static string ToProcessName(string target)
+    {
+        var name = Path.GetFileName(target.Trim('"', ' '));
+        return name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name[..^4] : name;
     }
 
     /// <summary>Returns a snapshot of whichever targets are running right now.</summary>

@@ -147,8 +147,7 @@ public sealed class ProfileManager
     public void SetFocusTargets(IReadOnlySet<string> targets)
     {
         _autoBoostTargets = new HashSet<string>(
-            targets.Select(t => Path.GetFileName(t.Trim('"', ' ')))
-                .Select(t => t.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? t[..^4] : t),
+            targets.Select(ActivityTracker.ToProcessName),
             StringComparer.OrdinalIgnoreCase);
     }
 

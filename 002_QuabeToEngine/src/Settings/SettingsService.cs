@@ -127,8 +127,7 @@ namespace QuabeTo.Engine.Settings
                 {
                     // Strips quotes and spaces, then any path and ".exe", so "C:\x\game.exe"
                     // becomes "game" and "my.app" stays.
-                    var name = Path.GetFileName(raw.Trim('"', ' '));
-                    if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name = name[..^4];
+                    var name = Process.ActivityTracker.ToProcessName(raw);
                     if (!s.AutoBoostTargets.Any(t => t.ProcessName.Equals(name, StringComparison.OrdinalIgnoreCase)))
                         s.AutoBoostTargets.Add(new AutoBoostTarget
                         {

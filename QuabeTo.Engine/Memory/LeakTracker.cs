@@ -65,10 +65,10 @@ public sealed class LeakTracker
                 }
                 else
                 {
-                    var evidence2 = history.Samples[^1].PrivateBytes - history.Samples[0].PrivateBytes;
+                    var evidence = history.Samples[^1].PrivateBytes - history.Samples[0].PrivateBytes;
                     evaluations.Add(new LeakEvaluation(
                         snap.Pid, snap.Name,
-                        verdict, evidence2));
+                        verdict, evidence));
                 }
             }
         }

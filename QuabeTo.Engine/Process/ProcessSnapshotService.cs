@@ -105,7 +105,7 @@ public sealed class ProcessSnapshotService : IDisposable
             catch { foregroundPid = 0; }
 
             var now = DateTimeOffset.UtcNow;
-            int procCount = Environment.ProcessorCount;
+            int processorCount = Environment.ProcessorCount;
             var list = new List<ProcessSnapshot>();
             _next.Clear();
 
@@ -137,7 +137,7 @@ public sealed class ProcessSnapshotService : IDisposable
                                 // Processor time is summed across all cores, so dividing by the
                                 // core count keeps the result within 0-100. For example, 2 s of
                                 // processor time over 1 s elapsed on 8 cores gives 25.0.
-                                cpuPercent = (cpuNow - prev.CpuTime).TotalSeconds / elapsed / procCount * 100;
+                                cpuPercent = (cpuNow - prev.CpuTime).TotalSeconds / elapsed / processorCount * 100;
                             }
                             // A negative delta, such as after the read fails and falls back to
                             // zero, is clamped rather than reported.
@@ -255,9 +255,9 @@ public sealed class ProcessSnapshotService : IDisposable
             // avoids rescanning every tick while still dropping pids that have exited.
             if (_publisherCache.Count > _prev.Count + 128)
             {
-                foreach (var pid2 in _publisherCache.Keys.ToArray())
+                foreach (var pid in _publisherCache.Keys.ToArray())
                 {
-                    if (!_prev.ContainsKey(pid2)) _publisherCache.Remove(pid2);
+                    if (!_prev.ContainsKey(pid)) _publisherCache.Remove(pid);
                 }
             }
 

@@ -103,14 +103,14 @@ namespace QuabeTo.Engine.Settings
                 var health1h= last1h.Count > 0 ? last1h.Average(s => s.HealthScore) : 0;
                 var cpu24h  = last24h.Count > 0 ? last24h.Average(s => s.CpuPercent) : 0;
                 var ram24h  = last24h.Count > 0 ? last24h.Average(s => s.RamPercent) : 0;
-                var health24 = last24h.Count > 0 ? last24h.Average(s => s.HealthScore) : 0;
+                var health24h = last24h.Count > 0 ? last24h.Average(s => s.HealthScore) : 0;
                 // With no prior-hour data the baseline equals health1h, so the reported delta is 0
                 // rather than the full score.
                 var prevHealth = prev1h.Count > 0 ? prev1h.Average(s => s.HealthScore) : health1h;
 
                 // Delta example: health1h 80, prevHealth 72 gives +8, meaning health improved over
                 // the last hour.
-                return new HistoricalTrendSummary(cpu1h, ram1h, health1h, cpu24h, ram24h, health24, health1h - prevHealth, last1h.Count, last24h.Count);
+                return new HistoricalTrendSummary(cpu1h, ram1h, health1h, cpu24h, ram24h, health24h, health1h - prevHealth, last1h.Count, last24h.Count);
             }
         }
 

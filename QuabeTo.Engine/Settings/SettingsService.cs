@@ -113,9 +113,9 @@ namespace QuabeTo.Engine.Settings
 
             // Migrate FocusTrackingEnabled → AutoBoostEnabled
 #pragma warning disable CS0618
-            if (s.FocusTrackingEnabled is { } oldFtEnabled)
+            if (s.FocusTrackingEnabled is { } focusTrackingEnabled)
             {
-                s.AutoBoostEnabled = oldFtEnabled;
+                s.AutoBoostEnabled = focusTrackingEnabled;
                 s.FocusTrackingEnabled = null;
                 dirty = true;
             }

@@ -30,8 +30,7 @@ public sealed class LeakTracker
 
             if (history.Phase == ProcessTrackingPhase.TrimTesting)
             {
-                var currentPrivate = snap.PrivateBytes;
-                var growthStillPresent = currentPrivate - history.PostTrimPrivateBytes;
+                var growthStillPresent = snap.PrivateBytes - history.PostTrimPrivateBytes;
 
                 // Any rise above the post-trim baseline confirms the leak. Otherwise the history
                 // restarts from the current sample.

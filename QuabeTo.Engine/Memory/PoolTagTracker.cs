@@ -45,8 +45,8 @@ public sealed class PoolTagTracker
 
             long prevPaged = prev.PagedAllocs - prev.PagedFrees;
             long currPaged = snap.PagedAllocs - snap.PagedFrees;
-            long prevNonPaged = (long)(prev.NonPagedAllocs - prev.NonPagedFrees);
-            long currNonPaged = (long)(snap.NonPagedAllocs - snap.NonPagedFrees);
+            long prevNonPaged = prev.NonPagedAllocs - prev.NonPagedFrees;
+            long currNonPaged = snap.NonPagedAllocs - snap.NonPagedFrees;
 
             bool pagedGrowing = currPaged > prevPaged;
             bool nonPagedGrowing = currNonPaged > prevNonPaged;

@@ -676,7 +676,7 @@ public static class InstalledAppScanner
         {
             // Only the top folder is searched; name filters ignore case, and the largest remaining
             // file wins, giving null when none remain.
-            var candidates = Directory.EnumerateFiles(dir, "*.exe", SearchOption.TopDirectoryOnly)
+            return Directory.EnumerateFiles(dir, "*.exe", SearchOption.TopDirectoryOnly)
                 .Where(f =>
                 {
                     string name = Path.GetFileName(f);
@@ -687,8 +687,6 @@ public static class InstalledAppScanner
                 })
                 .OrderByDescending(f => new FileInfo(f).Length)
                 .FirstOrDefault();
-
-            return candidates;
         }
         catch
         {

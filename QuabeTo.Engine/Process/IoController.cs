@@ -82,6 +82,6 @@ public static class IoController
             33, // ProcessIoPriority
             ref priorityValue,
             sizeof(int));
-        return status == 0; // NT_SUCCESS = 0
+        return status == NativeConstants.STATUS_SUCCESS;
     }
 }

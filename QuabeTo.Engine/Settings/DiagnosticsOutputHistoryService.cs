@@ -35,8 +35,7 @@ public static class DiagnosticsOutputHistoryService
             // The folder is created first because an override path may not exist yet. Write
             // failures are swallowed and never reach the caller.
             Directory.CreateDirectory(_dir);
-            var list = lines.ToList();
-            File.WriteAllText(_path, JsonSerializer.Serialize(list, _options));
+            File.WriteAllText(_path, JsonSerializer.Serialize(lines.ToList(), _options));
         }
         catch { }
     }

@@ -30,8 +30,7 @@ namespace QuabeTo.Engine.Settings
                     return [];
 
                 var json = File.ReadAllText(_path);
-                var records = JsonSerializer.Deserialize<List<OptimizationRunRecord>>(json);
-                return records ?? [];
+                return JsonSerializer.Deserialize<List<OptimizationRunRecord>>(json) ?? [];
             }
             catch
             {

@@ -119,14 +119,12 @@ namespace QuabeTo.UI.Controls
         {
             // The "as Color?" cast yields null when the key is missing or holds another type, so
             // both cases fall back.
-            var r = TryFindResource(key) as Color?;
-            return r ?? fallback;
+            return TryFindResource(key) as Color? ?? fallback;
         }
 
         private SolidColorBrush ResolveBrush(string key, SolidColorBrush fallback)
         {
-            var r = TryFindResource(key) as SolidColorBrush;
-            return r ?? fallback;
+            return TryFindResource(key) as SolidColorBrush ?? fallback;
         }
 
         public CircleGauge()

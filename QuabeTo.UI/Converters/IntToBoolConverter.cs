@@ -21,6 +21,6 @@ public sealed class IntToBoolConverter : IValueConverter
     {
         if (value is bool b && b && parameter is string s && int.TryParse(s, out var p))
             return p;
-        return System.Windows.Data.Binding.DoNothing;
+        return Binding.DoNothing;
     }
 }

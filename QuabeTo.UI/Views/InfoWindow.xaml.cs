@@ -14,18 +14,18 @@ namespace QuabeTo.UI.Views
             // notices instead.
             if (AppFlavor.IsBasic)
             {
-                ExpertModeTab.Visibility = System.Windows.Visibility.Collapsed;
-                TimelineLegendTab.Visibility = System.Windows.Visibility.Collapsed;
-                UpdateHistoryBasicNotice.Visibility = System.Windows.Visibility.Visible;
-                V080ExpertTag.Visibility = System.Windows.Visibility.Visible;
-                BasicFeaturesUpgradeCard.Visibility = System.Windows.Visibility.Visible;
-                LeakSentinelFeatureCard.Visibility = System.Windows.Visibility.Collapsed;
-                AutoBoostFeatureCard.Visibility = System.Windows.Visibility.Collapsed;
-                DiagnosticsFeatureCard.Visibility = System.Windows.Visibility.Collapsed;
+                ExpertModeTab.Visibility = Visibility.Collapsed;
+                TimelineLegendTab.Visibility = Visibility.Collapsed;
+                UpdateHistoryBasicNotice.Visibility = Visibility.Visible;
+                V080ExpertTag.Visibility = Visibility.Visible;
+                BasicFeaturesUpgradeCard.Visibility = Visibility.Visible;
+                LeakSentinelFeatureCard.Visibility = Visibility.Collapsed;
+                AutoBoostFeatureCard.Visibility = Visibility.Collapsed;
+                DiagnosticsFeatureCard.Visibility = Visibility.Collapsed;
             }
         }
 
-        protected override void OnSourceInitialized(System.EventArgs e)
+        protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);
             // Runs here rather than in the constructor because the window handle first exists at
@@ -34,7 +34,7 @@ namespace QuabeTo.UI.Views
             WindowHelper.RestorePosition(this, "InfoWindow");
         }
 
-        protected override void OnClosed(System.EventArgs e)
+        protected override void OnClosed(EventArgs e)
         {
             // Saved before base.OnClosed so the position is stored while the window's bounds are
             // still readable.

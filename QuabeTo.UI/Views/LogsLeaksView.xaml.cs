@@ -9,14 +9,14 @@ namespace QuabeTo.UI.Views
     public partial class LogsLeaksView : UserControl
     {
         // Accent colours for the leak sensitivity tiers (Low / Medium / High).
-        private static readonly System.Windows.Media.Color LeakLowColor = System.Windows.Media.Color.FromRgb(255, 200, 0);
-        private static readonly System.Windows.Media.Color LeakMediumColor = System.Windows.Media.Color.FromRgb(255, 112, 67);
-        private static readonly System.Windows.Media.Color LeakHighColor = System.Windows.Media.Color.FromRgb(229, 57, 53);
+        private static readonly Color LeakLowColor = Color.FromRgb(255, 200, 0);
+        private static readonly Color LeakMediumColor = Color.FromRgb(255, 112, 67);
+        private static readonly Color LeakHighColor = Color.FromRgb(229, 57, 53);
 
         // Profile accents: Passive=green, Balanced=blue, Aggressive=orange/red.
-        private static readonly System.Windows.Media.Color ProfilePassiveColor = System.Windows.Media.Color.FromRgb(84, 205, 181);
-        private static readonly System.Windows.Media.Color ProfileBalancedColor = System.Windows.Media.Color.FromRgb(59, 158, 255);
-        private static readonly System.Windows.Media.Color ProfileAggressiveColor = System.Windows.Media.Color.FromRgb(255, 112, 67);
+        private static readonly Color ProfilePassiveColor = Color.FromRgb(84, 205, 181);
+        private static readonly Color ProfileBalancedColor = Color.FromRgb(59, 158, 255);
+        private static readonly Color ProfileAggressiveColor = Color.FromRgb(255, 112, 67);
 
         /// <summary>
         /// Kept so handlers can be detached from the previous view model when DataContext changes.
@@ -112,10 +112,10 @@ namespace QuabeTo.UI.Views
         /// </summary>
         private void HighlightProfileButtons(int profile)
         {
-            var none = System.Windows.Media.Brushes.Transparent;
+            var none = Brushes.Transparent;
             // Falls back to fixed brushes when the theme resources cannot be found.
-            var muted = TryFindResource("BrushTextMuted") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.Gray;
-            var primary = TryFindResource("BrushTextPrimary") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.White;
+            var muted = TryFindResource("BrushTextMuted") as Brush ?? Brushes.Gray;
+            var primary = TryFindResource("BrushTextPrimary") as Brush ?? Brushes.White;
 
             BtnPassive.Background = profile == 0 ? MakeGradient(ProfilePassiveColor) : none;
             BtnBalanced.Background = profile == 1 ? MakeGradient(ProfileBalancedColor) : none;
@@ -144,9 +144,9 @@ namespace QuabeTo.UI.Views
         /// </summary>
         private void HighlightLeakButtons(int level)
         {
-            var none = System.Windows.Media.Brushes.Transparent;
-            var muted = TryFindResource("BrushTextMuted") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.Gray;
-            var primary = TryFindResource("BrushTextPrimary") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.White;
+            var none = Brushes.Transparent;
+            var muted = TryFindResource("BrushTextMuted") as Brush ?? Brushes.Gray;
+            var primary = TryFindResource("BrushTextPrimary") as Brush ?? Brushes.White;
 
             BtnLeakLow.Background = level == 0 ? MakeGradient(LeakLowColor) : none;
             BtnLeakMedium.Background = level == 1 ? MakeGradient(LeakMediumColor) : none;
@@ -159,20 +159,20 @@ namespace QuabeTo.UI.Views
 
         // ---------- Helpers ----------
 
-        private static LinearGradientBrush MakeGradient(System.Windows.Media.Color accent)
+        private static LinearGradientBrush MakeGradient(Color accent)
         {
             var brush = new LinearGradientBrush
             {
-                StartPoint = new System.Windows.Point(0, 0.5),
-                EndPoint = new System.Windows.Point(1, 0.5)
+                StartPoint = new Point(0, 0.5),
+                EndPoint = new Point(1, 0.5)
             };
             // Alpha fades from 0x60 to 0x2C at 60% to 0x08, about 38%, 17% and 3% opacity, left to
             // right.
             brush.GradientStops = new GradientStopCollection
             {
-                new GradientStop(System.Windows.Media.Color.FromArgb(0x60, accent.R, accent.G, accent.B), 0.0),
-                new GradientStop(System.Windows.Media.Color.FromArgb(0x2C, accent.R, accent.G, accent.B), 0.6),
-                new GradientStop(System.Windows.Media.Color.FromArgb(0x08, accent.R, accent.G, accent.B), 1.0)
+                new GradientStop(Color.FromArgb(0x60, accent.R, accent.G, accent.B), 0.0),
+                new GradientStop(Color.FromArgb(0x2C, accent.R, accent.G, accent.B), 0.6),
+                new GradientStop(Color.FromArgb(0x08, accent.R, accent.G, accent.B), 1.0)
             };
             // Frozen brushes are read-only, so WPF can share them without tracking changes.
             brush.Freeze();

@@ -271,8 +271,8 @@ public sealed class ProfileManager
             var result = _activeProfile switch
             {
                 // Keep startup/background optimization light on all profiles.
-                ProfileMode.Passive => _memory.OptimizeLight(_lowImpactOptions), // Lite+: always low impact
-                ProfileMode.Balanced => _memory.OptimizeLight(_lowImpactOptions), // Standard: always low impact
+                ProfileMode.Passive => _memory.OptimizeLight(_lowImpactOptions),
+                ProfileMode.Balanced => _memory.OptimizeLight(_lowImpactOptions),
                 ProfileMode.Aggressive => shouldProbeAggressiveStandby
                     ? _memory.OptimizeAggressive(_lowImpactOptions)
                     : _memory.OptimizeLight(_lowImpactOptions),
@@ -333,17 +333,17 @@ public sealed class ProfileManager
         switch (_activeProfile)
         {
             case ProfileMode.Passive:
-                // Lite stays lightweight and non-intrusive.
+                // Passive stays lightweight and non-intrusive.
                 PriorityShifter.RestoreAll(_safelist);
                 IoController.RestoreAll(_safelist);
                 break;
             case ProfileMode.Balanced:
-                // Standard mode: throttle background apps moderately
+                // Balanced: throttle background apps moderately
                 PriorityShifter.ShiftAll(_safelist, _focusProcess, ProcessPriorityClass.BelowNormal, _runningBoostTargets);
-                IoController.RestoreAll(_safelist); // Don't throttle I/O on standard mode
+                IoController.RestoreAll(_safelist); // Don't throttle I/O on Balanced
                 break;
             case ProfileMode.Aggressive:
-                // Turbo mode: aggressively throttle background apps
+                // Aggressive: aggressively throttle background apps
                 PriorityShifter.ShiftAll(_safelist, _focusProcess, ProcessPriorityClass.Idle, _runningBoostTargets);
                 IoController.ThrottleAll(_safelist, _focusProcess, _runningBoostTargets);
                 break;

@@ -19,7 +19,7 @@ public sealed partial class DashboardViewModel : ObservableObject, IDisposable
     private bool _disposed;
 
     // Basic  = Passive + Balanced (0–1)
-    // Pro    = Passive + Balanced + Aggressive (0–2)
+    // Expert = Passive + Balanced + Aggressive (0–2)
     private static readonly int MaxProfileForEdition = AppFlavor.IsBasic ? 1 : 2;
 
     /// <summary>
@@ -59,7 +59,7 @@ public sealed partial class DashboardViewModel : ObservableObject, IDisposable
     [ObservableProperty] private int    _gaugeStyle            = 0;
     [ObservableProperty] private bool   _useCircleGauges       = true;
 
-    // FA-05: Exposed leak-accuracy inputs to fuse into HealthScore.
+    // Exposed leak-accuracy inputs to fuse into HealthScore.
     // Defaults of 0 keep Basic/passive behavior unchanged when Expert Mode is off.
     [ObservableProperty] private double _kernelOverheadPercent;
     [ObservableProperty] private double _leakThresholdPercent;
@@ -67,7 +67,7 @@ public sealed partial class DashboardViewModel : ObservableObject, IDisposable
 
     private bool _isExpertMode;
 
-    // FA-06: Scaled kernel overhead percent used to drive the bar arc and colour.
+    // Scaled kernel overhead percent used to drive the bar arc and colour.
     [ObservableProperty] private double _kernelOverheadScaledPercent;
 
     /// <summary>
@@ -76,7 +76,7 @@ public sealed partial class DashboardViewModel : ObservableObject, IDisposable
     private DateTime _lastTrendRefreshUtc = DateTime.MinValue;
 
     /// <summary>
-    /// FA-06: Recomputes <see cref="KernelOverheadScaledPercent"/> whenever either input changes.
+    /// Recomputes <see cref="KernelOverheadScaledPercent"/> whenever either input changes.
     /// Clamps to [0, 100] so the gauge arc never overflows.
     /// </summary>
     private void RecalcScaledPercent()
@@ -319,7 +319,7 @@ public sealed partial class DashboardViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// FA-05: Recalculates health score after Expert Mode is persisted.
+    /// Recalculates health score after Expert Mode is persisted.
     /// </summary>
     public void SetExpertMode(bool isExpertMode)
     {
@@ -407,7 +407,7 @@ public sealed partial class DashboardViewModel : ObservableObject, IDisposable
     partial void OnIsOptimizationRunningChanged(bool value) =>
         OptimizeNowCommand.NotifyCanExecuteChanged();
 
-    // FA-05: Recalculate score when either leak-accuracy input changes.
+    // Recalculate score when either leak-accuracy input changes.
     partial void OnKernelOverheadPercentChanged(double value)
     {
         RecalcScaledPercent();

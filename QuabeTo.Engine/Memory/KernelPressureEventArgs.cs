@@ -1,9 +1,8 @@
 namespace QuabeTo.Engine.Memory;
 
 /// <summary>
-/// Fires on every crossing of the kernel-overhead high-water threshold (rising and
-/// falling edges). A falling edge is the side-effect of an auto-purge having
-/// succeeded, so <see cref="AutoPurged"/> will be true in that case.
+/// Raised when the memory held outside all user-mode working sets rose by more than 20 MB since
+/// the previous scan. <see cref="AutoPurged"/> is true when the standby list was then purged.
 /// </summary>
 public sealed record KernelPressureEventArgs(
     double KernelOverheadMb,

@@ -1,13 +1,10 @@
-using System.Collections.Concurrent;
-
 namespace QuabeTo.Engine.Memory;
 
 /// <summary>
-/// Fires when a process's private working set grows monotonically across every
-/// sample in a rolling <see cref="LeakDetector.WindowSize"/>-sample window and the
-/// cumulative growth exceeds <c>LeakMinGrowthBytes</c>. Emitted verdict is
-/// <c>Inferred</c> because working set is a proxy for leak behaviour and can wax
-/// and wane with normal pagein/page-out.
+/// Raised when a process's private bytes grow steadily across the <see cref="LeakTracker"/>
+/// window by at least the sensitivity's growth threshold. The verdict is Suspected, or Confirmed
+/// when the growth went on after a trim; the strike, the action taken and any memory cap come
+/// with it.
 /// </summary>
 public sealed record LeakDetectedEventArgs(
     string ProcessName,

@@ -1,11 +1,9 @@
 namespace QuabeTo.Engine.Memory;
 
 /// <summary>
-/// Fires when a pool tag's outstanding bytes grow strictly monotonically across
-/// every sample in a rolling <see cref="PoolTagMonitor.WindowSize"/>-sample window
-/// and the cumulative growth exceeds <see cref="PoolTagMonitor.MinGrowthBytes"/>.
-/// Strongest signal the engine has — this is a direct kernel pool leak, not a
-/// heuristic. Verdict is always <c>Confirmed</c>.
+/// Raised when a kernel pool tag kept growing on consecutive <see cref="PoolTagTracker"/> ticks
+/// by at least the sensitivity's growth threshold, with at least three allocations per free. The
+/// verdict is the tracker's, or Confirmed at ten or more allocations per free.
 /// </summary>
 public sealed record PoolTagLeakDetectedEventArgs(
     string Tag,

@@ -1,5 +1,3 @@
-using QuabeTo.Engine.Profiles;
-
 namespace QuabeTo.Engine.Profiles;
 
 /// <summary>
@@ -9,7 +7,7 @@ namespace QuabeTo.Engine.Profiles;
 /// <param name="ProcessesTrimmed">Number of processes that were trimmed.</param>
 /// <param name="StandbyPurged">True if the standby list was purged.</param>
 /// <param name="RamFreedMb">Estimated MB of memory freed this cycle.</param>
-/// <param name="IsAutoBoostTriggered">True when the cycle was triggered automatically.</param>
+/// <param name="IsAutoBoostTriggered">True when auto-boost targets were running during the cycle.</param>
 public sealed record OptimizationEvent(
     ProfileMode Profile,
     int ProcessesTrimmed,

@@ -1,7 +1,7 @@
 namespace QuabeTo.Engine.Memory;
 
 /// <summary>
-///     Snapshot of one pool tag from <c>!poolused</c>.
+///     Snapshot of one pool tag from SystemPoolTagInformation.
 /// </summary>
 public readonly record struct PoolTagSnapshot(
     string Tag,

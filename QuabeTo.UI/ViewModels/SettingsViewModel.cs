@@ -33,6 +33,8 @@ public sealed partial class SettingsViewModel : ObservableObject
     private const int LeakStrikesMax = 10;
     private const int LeakMemoryLimitMinPercent = 1;
     private const int LeakMemoryLimitMaxPercent = 80;
+    private const int StartupDelayMinSec = 5;
+    private const int StartupDelayMaxSec = 30;
     private readonly ProfileManager _profileManager;
     private readonly AppSettings _settings;
     private readonly DispatcherTimer _savedBannerTimer;
@@ -136,9 +138,9 @@ public sealed partial class SettingsViewModel : ObservableObject
         _rememberLastProfile = _settings.RememberLastProfile;
         _adminEnabled = _settings.AdminEnabled;
         _lightweightStartupEnabled = _settings.LightweightStartupEnabled;
-        // The same 5 to LeakWindowMinSec range (5 to 30 seconds) as
-        // OnLightweightStartupDelaySecondsChanged, so a stored value of 60 loads as 30.
-        _lightweightStartupDelaySeconds = Math.Clamp(_settings.LightweightStartupDelaySeconds, 5, LeakWindowMinSec);
+        // The same 5 to 30 second range as OnLightweightStartupDelaySecondsChanged, so a stored
+        // value of 60 loads as 30.
+        _lightweightStartupDelaySeconds = Math.Clamp(_settings.LightweightStartupDelaySeconds, StartupDelayMinSec, StartupDelayMaxSec);
         _featureTooltipsEnabled = _settings.FeatureTooltipsEnabled;
 
         _passiveCooldown = _settings.PassiveCooldownSeconds;
@@ -355,10 +357,10 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     partial void OnLightweightStartupDelaySecondsChanged(int value)
     {
-        var clamped = Math.Clamp(value, 5, LeakWindowMinSec);
+        var clamped = Math.Clamp(value, StartupDelayMinSec, StartupDelayMaxSec);
         // Writing the clamped value back runs this handler again, and that second pass saves and
         // notifies, so the out-of-range pass must return without saving. The allowed range is 5 to
-        // LeakWindowMinSec, which is 5 to 30 seconds.
+        // 30 seconds.
         if (clamped != value)
         {
             LightweightStartupDelaySeconds = clamped;

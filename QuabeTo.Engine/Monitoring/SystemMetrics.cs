@@ -67,9 +67,9 @@ public sealed record SystemMetrics
     /// <summary>System cache size in MB.</summary>
     public double   CachedMb           { get; init; }
 
-    /// <summary>Disk been read from (bytes per second across all logical disks).</summary>
+    /// <summary>Bytes read per second across all logical disks.</summary>
     public double   DiskReadBytesPerSec  { get; init; }
-    /// <summary>Disk been written to (bytes per second across all logical disks).</summary>
+    /// <summary>Bytes written per second across all logical disks.</summary>
     public double   DiskWriteBytesPerSec { get; init; }
     /// <summary>Percent of time any disk was busy servicing I/O, 0-100.</summary>
     public double   DiskActivePercent    { get; init; }

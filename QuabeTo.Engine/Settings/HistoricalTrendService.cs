@@ -98,12 +98,12 @@ namespace QuabeTo.Engine.Settings
                 double Avg(List<TrendSnapshot> items, Func<TrendSnapshot, double> sel) =>
                     items.Count > 0 ? items.Average(sel) : 0;
 
-                var cpu1h   = Avg(last1h,  s => s.CpuPercent);
-                var ram1h   = last1h.Count > 0 ? last1h.Average(s => s.RamPercent) : 0;
-                var health1h= last1h.Count > 0 ? last1h.Average(s => s.HealthScore) : 0;
-                var cpu24h  = last24h.Count > 0 ? last24h.Average(s => s.CpuPercent) : 0;
-                var ram24h  = last24h.Count > 0 ? last24h.Average(s => s.RamPercent) : 0;
-                var health24h = last24h.Count > 0 ? last24h.Average(s => s.HealthScore) : 0;
+                var cpu1h     = Avg(last1h,  s => s.CpuPercent);
+                var ram1h     = Avg(last1h,  s => s.RamPercent);
+                var health1h  = Avg(last1h,  s => s.HealthScore);
+                var cpu24h    = Avg(last24h, s => s.CpuPercent);
+                var ram24h    = Avg(last24h, s => s.RamPercent);
+                var health24h = Avg(last24h, s => s.HealthScore);
                 // With no prior-hour data the baseline equals health1h, so the reported delta is 0
                 // rather than the full score.
                 var prevHealth = prev1h.Count > 0 ? prev1h.Average(s => s.HealthScore) : health1h;

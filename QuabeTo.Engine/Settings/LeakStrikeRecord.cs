@@ -9,4 +9,4 @@ public sealed record LeakStrikeRecord(
     int      Pid,
     int      StrikeCount,
     DateTime LastStrikeUtc,
-    string   ActionTaken) { }
+    string   ActionTaken);

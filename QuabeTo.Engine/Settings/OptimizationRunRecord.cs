@@ -10,4 +10,4 @@ public sealed record OptimizationRunRecord(
     int      ProcessesTrimmed,
     bool     StandbyPurged,
     double   RamFreedMb,
-    bool     IsFocusTriggered = false) { }
+    bool     IsFocusTriggered = false);
